@@ -260,3 +260,39 @@ namespace BenchScan
         }
     }
 }
+
+namespace BenchScan
+{
+    /// <summary>
+    /// The start that BepInEx calls. Awake loads the settings, applies the Harmony patches and
+    /// creates the plug-in's components on one object that lives across scene loads.
+    /// </summary>
+    [BepInPlugin(PluginGuid, "BenchScan", "1.0.0")]
+    public sealed class BenchScanPlugin : BaseUnityPlugin
+    {
+        public const string PluginGuid = "benchscan";
+
+        public static ManualLogSource Log { get; private set; }
+
+        private void Awake()
+        {
+            Log = Logger;
+            BenchScan.UI.ConsoleWindow.Attach(Log);
+            BenchScanSettings.Load();
+            new Harmony(PluginGuid).PatchAll(typeof(BenchScanPlugin).Assembly);
+
+            var root = new GameObject("BenchScan");
+            DontDestroyOnLoad(root);
+            root.AddComponent<MapMouseDragInstaller>();
+            root.AddComponent<BenchStateGuard>();
+            root.AddComponent<BenchScan.Data.BenchProfileWatcher>();
+            root.AddComponent<BenchScan.Data.BenchDiscoveryWatcher>();
+            root.AddComponent<BenchScan.UI.BenchPreviewCache>();
+            root.AddComponent<BenchScan.Placement.PlacedBenchManager>();
+            // PauseMenuIntegration finds the screen with GetComponent, so both share this object.
+            root.AddComponent<BenchScan.UI.BenchListScreen>();
+            root.AddComponent<BenchScan.UI.PauseMenuIntegration>();
+            Log.LogInfo("BenchScan loaded.");
+        }
+    }
+}
