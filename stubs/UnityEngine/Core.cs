@@ -26,7 +26,13 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string ownName = "";
+        /// <summary>A component shares its game object's name, as in the engine.</summary>
+        public string name
+        {
+            get => this is Component c && c.gameObject is not null ? c.gameObject.name : ownName;
+            set { if (this is Component c && c.gameObject is not null) c.gameObject.name = value; else ownName = value; }
+        }
         public HideFlags hideFlags { get; set; }
 
         internal virtual bool IsAlive => !destroyed;
@@ -606,9 +612,16 @@ namespace UnityEngine
     public static class EngineLoop
     {
         static readonly List<WeakReference<Object>> objects = new List<WeakReference<Object>>();
+        // The scene graph is held strongly until destroyed, as the engine does; other objects
+        // (textures, sprites) may be collected once unreferenced.
+        static readonly HashSet<GameObject> live = new HashSet<GameObject>();
         internal static readonly List<Object> PendingDestroy = new List<Object>();
 
-        internal static void Register(Object o) => objects.Add(new WeakReference<Object>(o));
+        internal static void Register(Object o)
+        {
+            objects.Add(new WeakReference<Object>(o));
+            if (o is GameObject go) live.Add(go);
+        }
 
         internal static IEnumerable<T> AllObjects<T>(bool includeDestroyed = false) where T : class
         {
@@ -671,6 +684,7 @@ namespace UnityEngine
             PendingDestroy.Clear();
             Input.EndFrame();
             objects.RemoveAll(w => !w.TryGetTarget(out var o) || o.destroyed);
+            live.RemoveWhere(go => go.destroyed);
         }
 
         static void RunCoroutines(MonoBehaviour b, Func<Coroutine, bool> filter)
@@ -689,6 +703,7 @@ namespace UnityEngine
         {
             foreach (var go in AllObjects<GameObject>().ToArray()) if (go.transform.parent == null) go.DestroyNow();
             objects.Clear();
+            live.Clear();
             PendingDestroy.Clear();
             Time.Reset();
             Input.Reset();

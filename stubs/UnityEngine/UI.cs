@@ -5,7 +5,7 @@ using UnityEngine.Events;
 namespace UnityEngine.UI
 {
 
-    [RequireComponent(typeof(RectTransform))]
+    [RequireComponent(typeof(RectTransform)), RequireComponent(typeof(CanvasRenderer))]
     public class Graphic : MonoBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
