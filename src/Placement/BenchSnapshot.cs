@@ -231,7 +231,7 @@ namespace BenchScan.Placement
                     enabledBefore.Add(r.enabled);
                     layersBefore.Add(r.gameObject.layer);
                     r.enabled = true;
-                    SetLayerRecursively(r.gameObject, SnapshotLayer);
+                    r.gameObject.layer = SnapshotLayer;
                 }
 
                 if (renderers.Count == 0) return false;

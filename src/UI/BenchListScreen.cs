@@ -1774,6 +1774,8 @@ namespace BenchScan.UI
                 _hasOpened = true;
                 Cursor.lockState = CursorLockMode.None;
                 Cursor.visible = true;
+                // Grid and columns fade the native pause menu, as in ApplyLayout.
+                _nativePauseHidden = MinimalFlat ? false : (UiGrid || UiColumns);
                 // Placed benches are brought up to date in the current scene first, so Refresh
                 // lists them as they are now.
                 if (PlacedBenchManager.Instance != null) {
