@@ -1,0 +1,126 @@
+// One test per job, through the plug-in as its start class joins it.
+using System.Linq;
+using BenchScan.Data;
+using BenchScan.Placement;
+using BenchScan.UI;
+using BenchScan.Warping;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace BenchScan.Tests
+{
+    public class JobTests
+    {
+        private static BenchListScreen Screen => Resources.FindObjectsOfTypeAll<BenchListScreen>().Single();
+
+        private static void RestAt(string scene)
+        {
+            Harness.Player.respawnScene = scene;
+            Harness.Player.respawnMarkerName = "RestBench";
+            Harness.Player.respawnType = 1;
+            Harness.Seconds(1f);
+        }
+
+        private static void OpenPauseMenuRow()
+        {
+            UIManager.instance.TogglePauseGame();
+            Harness.Seconds(1f);
+            Harness.Find("BenchScanButton").GetComponent<BenchScanMenuButton>().OnPointerClick(new PointerEventData());
+            Harness.Seconds(0.2f);
+        }
+
+        [Fact]
+        public void PauseMenuRowOpensTheListOfDiscoveredBenches()
+        {
+            Harness.Start();
+            RestAt("Town");
+
+            OpenPauseMenuRow();
+
+            Assert.True(Screen.IsVisible);
+            var texts = Screen.GetComponentsInChildren<Text>(true).Select(t => t.text).ToList();
+            Assert.Contains("Town Square", texts);
+            Assert.DoesNotContain("Lower Caves", texts);
+        }
+
+        [Fact]
+        public void WarpSavesAndReloadsAtTheChosenBench()
+        {
+            Harness.Start();
+            var caves = FixedBenchTable.Instance.Benches.Single(b => b.Scene == "Caves_01");
+
+            Assert.True(WarpService.Warp(caves));
+            Harness.Seconds(3f);
+
+            Assert.Equal("Caves_01", SceneManager.GetActiveScene().name);
+            Assert.Equal("Caves_01", Harness.Player.respawnScene);
+            Assert.Equal(1, GameManager.instance.SaveCount);
+            Assert.True(Vector3.Distance(HeroController.instance.transform.position, new Vector3(-6f, 2.5f, 0f)) < 1f);
+            Assert.False(WarpService.IsWarpInFlight);
+        }
+
+        [Fact]
+        public void PlacedBenchIsTheRespawnUntilRecalled()
+        {
+            Harness.Start();
+            HeroController.instance.transform.position = new Vector3(2f, 4f, 0f);
+            var manager = PlacedBenchManager.Instance;
+
+            Assert.True(manager.PlaceAtHero(out _));
+            Assert.NotNull(Harness.Find("BenchScan_PlacedBench"));
+            Harness.Player.respawnScene = manager.Current.Scene;
+            Harness.Player.respawnMarkerName = manager.Current.Marker;
+            Harness.Player.respawnType = 1;
+            GameManager.instance.GetRespawnInfo(out var scene, out var marker);
+            Assert.Equal(("Town", "BenchScan Placed Bench"), (scene, marker));
+
+            Assert.True(manager.Recall());
+            Harness.Seconds(0.1f);
+            Assert.False(manager.HasPlaced);
+            Assert.Null(Harness.Find("BenchScan_PlacedBench"));
+        }
+
+        [Fact]
+        public void DraggingTheOpenMapPansItAndHoldsInventoryInput()
+        {
+            Harness.Start();
+            var map = Resources.FindObjectsOfTypeAll<GameMap>().Single();
+            var input = Resources.FindObjectsOfTypeAll<InventoryPaneInput>().Single();
+            GameManager.instance.SetIsInventoryOpen(true);
+            Harness.Find("Map Pane").SetActive(true);
+            Harness.Seconds(1f);
+            var start = map.transform.localPosition;
+
+            Input.mousePosition = new Vector3(500f, 500f, 0f);
+            Input.SetMouseButton(0, true);
+            EngineLoop.Step();
+            var updates = input.UpdateCount;
+            Input.mousePosition = new Vector3(700f, 500f, 0f);
+            EngineLoop.Step(3);
+            Input.SetMouseButton(0, false);
+            EngineLoop.Step();
+
+            Assert.True(map.transform.localPosition.x > start.x);
+            Assert.Equal(start.y, map.transform.localPosition.y, 3);
+            Assert.Equal(updates, input.UpdateCount);
+        }
+
+        [Fact]
+        public void StaleRestingFlagIsClearedAfterALoadAwayFromBenches()
+        {
+            Harness.Start();
+            Harness.Player.atBench = true;
+            HeroController.instance.controlled = false;
+            HeroController.instance.transform.position = new Vector3(100f, 0f, 0f);
+
+            SceneManager.LoadScene("Forest_02");
+            Harness.Seconds(3f);
+
+            Assert.False(Harness.Player.atBench);
+            Assert.True(HeroController.instance.controlled);
+        }
+    }
+}
