@@ -63,7 +63,7 @@ namespace BenchScan.Tests
         }
 
         [Fact]
-        public void PlacedBenchIsTheRespawnUntilRecalled()
+        public void PlacedBenchIsListedUntilRecalled()
         {
             Harness.Start();
             HeroController.instance.transform.position = new Vector3(2f, 4f, 0f);
@@ -71,11 +71,7 @@ namespace BenchScan.Tests
 
             Assert.True(manager.PlaceAtHero(out _));
             Assert.NotNull(Harness.Find("BenchScan_PlacedBench"));
-            Harness.Player.respawnScene = manager.Current.Scene;
-            Harness.Player.respawnMarkerName = manager.Current.Marker;
-            Harness.Player.respawnType = 1;
-            GameManager.instance.GetRespawnInfo(out var scene, out var marker);
-            Assert.Equal(("Town", "BenchScan Placed Bench"), (scene, marker));
+            Assert.Contains(FixedBenchTable.Instance.BuildVisible(false, out _, out _), e => e.Marker == "BenchScan Placed Bench");
 
             Assert.True(manager.Recall());
             Harness.Seconds(0.1f);

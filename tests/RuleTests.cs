@@ -74,6 +74,28 @@ namespace BenchScan.Tests
         }
 
         [Fact]
+        public void RespawnAtAPlacedBenchThatCannotBeRebuiltFallsBackToTheOriginal()
+        {
+            Harness.Start();
+            Harness.Player.respawnScene = "Town";
+            Harness.Player.respawnMarkerName = "RestBench";
+            var manager = PlacedBenchManager.Instance;
+            manager.PlaceAtHero(out _);
+            Harness.Player.respawnMarkerName = manager.Current.Marker;
+            Harness.Player.respawnType = 1;
+            GameManager.instance.GetRespawnInfo(out var scene, out var marker);
+            Assert.Equal(("Town", "BenchScan Placed Bench"), (scene, marker));
+
+            Harness.Find("BenchScan Bench Template").GetComponent<SpriteRenderer>().enabled = false;
+            manager.Current.TemplateScene = null;
+            FixedBenchTable.Instance.Benches.RemoveAll(b => b.Scene == "Town");
+            GameManager.instance.GetRespawnInfo(out scene, out marker);
+
+            Assert.Equal(("Town", "RestBench"), (scene, marker));
+            Assert.Equal("RestBench", Harness.Player.respawnMarkerName);
+        }
+
+        [Fact]
         public void FailedSaveRestoresTheRespawnAndReleasesTheWarp()
         {
             Harness.Start();
