@@ -263,9 +263,6 @@ public class MenuButtonList : MonoBehaviour
         entries[entries.Length - 1] = entry;
     }
 
-    /// <summary>Stand-in only: the selectables in list order.</summary>
-    public IEnumerable<Selectable> Selectables { get { foreach (var e in entries) yield return e.Selectable; } }
-
     public void SetupActive() => isDirty = false;
 }
 

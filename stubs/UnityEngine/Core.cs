@@ -412,20 +412,12 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in coroutines) co.done = true;
             coroutines.Clear();
         }
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -496,8 +488,6 @@ namespace UnityEngine
             parentField.children.Remove(this);
             parentField.children.Insert(Math.Max(0, Math.Min(index, parentField.children.Count)), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
@@ -512,7 +502,6 @@ namespace UnityEngine
             set => _localRotation = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
         }
         public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
-        public Vector3 eulerAngles { get => Vector3.zero; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -522,7 +511,6 @@ namespace UnityEngine
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
 
-        public void Translate(Vector3 delta) => position += delta;
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
@@ -586,26 +574,6 @@ namespace UnityEngine
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var parentSize = parent is RectTransform p ? p.rect.size : Vector2.zero;
-            var d = sizeDelta;
-            if (axis == Axis.Horizontal) d.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else d.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-            sizeDelta = d;
-        }
-
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 
     /// <summary>The stand-in's frame driver: what the engine's player loop does each frame.</summary>
@@ -742,17 +710,17 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Mouse and axis state; the Set* members are the stand-in's way to feed input.</summary>
+    /// <summary>Mouse state; SetMouseButton and mousePosition are the stand-in's way to feed input.</summary>
     public static class Input
     {
         static readonly bool[] held = new bool[3], down = new bool[3], up = new bool[3];
-        static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         public static Vector3 mousePosition { get; set; }
 
         public static bool GetMouseButton(int button) => held[button];
         public static bool GetMouseButtonDown(int button) => down[button];
         public static bool GetMouseButtonUp(int button) => up[button];
-        public static float GetAxisRaw(string axisName) => axes.TryGetValue(axisName, out var v) ? v : 0f;
+        /// <summary>No raw mouse motion is fed; the cursor follows mousePosition.</summary>
+        public static float GetAxisRaw(string axisName) => 0f;
 
         public static void SetMouseButton(int button, bool pressed)
         {
@@ -760,7 +728,6 @@ namespace UnityEngine
             held[button] = pressed;
             if (pressed) down[button] = true; else up[button] = true;
         }
-        public static void SetAxis(string axisName, float value) => axes[axisName] = value;
 
         internal static void EndFrame()
         {
@@ -771,7 +738,6 @@ namespace UnityEngine
         {
             Array.Clear(held, 0, 3);
             EndFrame();
-            axes.Clear();
             mousePosition = Vector3.zero;
         }
     }

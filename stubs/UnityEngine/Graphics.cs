@@ -53,9 +53,7 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
         }
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 

@@ -101,20 +101,6 @@ namespace UnityEngine
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
 
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            var max = Math.Max(c.r, Math.Max(c.g, c.b));
-            var min = Math.Min(c.r, Math.Min(c.g, c.b));
-            var d = max - min;
-            v = max;
-            s = max <= 0 ? 0 : d / max;
-            if (d <= 0) { h = 0; return; }
-            if (max == c.r) h = (c.g - c.b) / d / 6f;
-            else if (max == c.g) h = ((c.b - c.r) / d + 2f) / 6f;
-            else h = ((c.r - c.g) / d + 4f) / 6f;
-            if (h < 0) h += 1f;
-        }
-
         public static Color HSVToRGB(float h, float s, float v)
         {
             h = (h % 1f + 1f) % 1f * 6f;

@@ -10,7 +10,6 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
@@ -90,13 +89,10 @@ namespace UnityEngine.UI
 
     public struct SpriteState
     {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
     }
 
     public class AnimationTriggers
     {
-        public string normalTrigger { get; set; } = "Normal";
     }
 
     public class Button : Selectable
@@ -162,7 +158,6 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : MonoBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
@@ -171,7 +166,6 @@ namespace UnityEngine.UI
         public bool ignoreLayout { get; set; }
         public float minHeight { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
-        public float preferredWidth { get; set; } = -1;
     }
 
     public static class LayoutUtility
