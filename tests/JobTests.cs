@@ -105,6 +105,28 @@ namespace BenchScan.Tests
         }
 
         [Fact]
+        public void ClickingABenchPinOnTheMapWarpsThere()
+        {
+            Harness.Start();
+            GameManager.instance.SetIsInventoryOpen(true);
+            Harness.Find("Map Pane").SetActive(true);
+            Harness.Seconds(1f);
+            var drag = Harness.Find("Game_Map").GetComponent<MapMouseDrag>();
+            var pin = Resources.FindObjectsOfTypeAll<GameMapScene>().Single(s => s.Name == "Caves_01").GetComponentInChildren<MapPin>();
+            var point = (Vector3)typeof(MapMouseDrag).GetMethod("GetPinScreenPoint", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(drag, new object[] { pin });
+
+            Input.mousePosition = point;
+            EngineLoop.Step();
+            Input.SetMouseButton(0, true);
+            EngineLoop.Step();
+            Input.SetMouseButton(0, false);
+            Harness.Seconds(3f);
+
+            Assert.Equal("Caves_01", SceneManager.GetActiveScene().name);
+            Assert.False(Harness.Player.isInventoryOpen);
+        }
+
+        [Fact]
         public void StaleRestingFlagIsClearedAfterALoadAwayFromBenches()
         {
             Harness.Start();

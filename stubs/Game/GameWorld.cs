@@ -98,6 +98,7 @@ public static class GameWorld
         var mapPane = pane.AddComponent<InventoryPane>();
         var mapCamera = Child(pane, "Map Camera").AddComponent<Camera>();
         mapCamera.orthographic = true;
+        mapCamera.transform.position = new Vector3(0f, 0f, -10f);
         var root = Child(pane, "Map Root");
         var map = Child(root, "Game_Map").AddComponent<GameMap>();
         map.SetManager(manager);
