@@ -31,7 +31,7 @@ namespace BenchScan
         public static string HideUndiscovered => T("隐藏未发现", "Hide undiscovered");
         public static string PreviewOn => T("预览：开", "Preview: on");
         public static string PreviewOff => T("预览：关", "Preview: off");
-        public static string PreviewHint => T("在此长椅休息一次后会记录预览图", "A preview is taken after resting at this bench");
+        public static string PreviewHint => T("把以此长椅命名的 PNG 放进 previews 文件夹即可预览", "Put a PNG named after this bench in the previews folder");
         public static string ConsoleShow => T("控制台", "Console");
         public static string ConsoleHide => T("隐藏控制台", "Hide console");
         public static string Gather => T("收灯", "Gather");
