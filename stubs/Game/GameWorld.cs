@@ -61,7 +61,7 @@ public static class GameWorld
         var bench = new GameObject("Bench");
         bench.transform.position = benchPosition;
         bench.AddComponent<RestBench>();
-        bench.AddComponent<SpriteRenderer>();
+        bench.AddComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(32, 16), new Rect(0, 0, 32, 16), new Vector2(0.5f, 0.5f), 16f);
         Child(bench, "RestBench").AddComponent<RespawnMarker>().respawnFacingRight = true;
         var ground = new GameObject("Ground") { layer = 8 };
         ground.transform.position = benchPosition + new Vector3(0f, -1f, 0f);
