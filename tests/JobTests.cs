@@ -47,6 +47,21 @@ namespace BenchScan.Tests
         }
 
         [Fact]
+        public void MinimalFlatDrawerOpensWithTheDiscoveredBenches()
+        {
+            Harness.Start("{ \"MinimalUI\": true, \"MinimalStyle\": \"flat\" }");
+            RestAt("Town");
+
+            OpenPauseMenuRow();
+
+            // The flat style hides the drawer's title; the benches stay in view.
+            var shown = Screen.GetComponentsInChildren<Text>(true).Where(t => t.gameObject.activeInHierarchy).Select(t => t.text).ToList();
+            Assert.True(Screen.IsVisible);
+            Assert.Contains("Town Square", shown);
+            Assert.DoesNotContain(L.MinimalTitle, shown);
+        }
+
+        [Fact]
         public void WarpSavesAndReloadsAtTheChosenBench()
         {
             Harness.Start();
