@@ -101,7 +101,8 @@ namespace BenchScan.Tests
             var map = Resources.FindObjectsOfTypeAll<GameMap>().Single();
             var input = Resources.FindObjectsOfTypeAll<InventoryPaneInput>().Single();
             GameManager.instance.SetIsInventoryOpen(true);
-            Harness.Find("Map Pane").SetActive(true);
+            var pane = Harness.Find("Map Pane");
+            pane.SetActive(true);
             Harness.Seconds(1f);
             var start = map.transform.localPosition;
 
@@ -117,6 +118,16 @@ namespace BenchScan.Tests
             Assert.True(map.transform.localPosition.x > start.x);
             Assert.Equal(start.y, map.transform.localPosition.y, 3);
             Assert.Equal(updates, input.UpdateCount);
+
+            // Closed and opened once more, the map hides the cursor again and gives it back on close.
+            pane.SetActive(false);
+            EngineLoop.Step();
+            pane.SetActive(true);
+            EngineLoop.Step(2);
+            Assert.False(Cursor.visible);
+            pane.SetActive(false);
+            EngineLoop.Step();
+            Assert.True(Cursor.visible);
         }
 
         [Fact]

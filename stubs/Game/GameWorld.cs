@@ -100,7 +100,8 @@ public static class GameWorld
         mapCamera.orthographic = true;
         mapCamera.transform.position = new Vector3(0f, 0f, -10f);
         var root = Child(pane, "Map Root");
-        var map = Child(root, "Game_Map").AddComponent<GameMap>();
+        // The map object stays active when the pane closes; its quad closes with the pane.
+        var map = Child(inventory, "Game_Map").AddComponent<GameMap>();
         map.SetManager(manager);
         manager.Setup(mapCamera, mapPane);
         foreach (var room in Rooms)
