@@ -62,6 +62,30 @@ namespace BenchScan.Tests
         }
 
         [Fact]
+        public void ConsoleTakesOverTheDrawerUntilItsCloseButtonIsPressed()
+        {
+            Harness.Start();
+            OpenPauseMenuRow();
+            var panel = Screen.UiRoot.Find("Panel").gameObject;
+            var consoleButton = Harness.Find("Button_控制台");
+
+            consoleButton.GetComponent<Button>().onClick.Invoke();
+            EngineLoop.Step();
+            Assert.True(ConsoleWindow.IsVisible);
+            Assert.False(panel.activeSelf);
+
+            // The close button sits at the top right of the overlay, (850, 30)-(970, 60) from the top.
+            Input.mousePosition = new Vector3(900f, UnityEngine.Screen.height - 45f, 0f);
+            Input.SetMouseButton(0, true);
+            EngineLoop.Step();
+            Input.SetMouseButton(0, false);
+
+            Assert.False(ConsoleWindow.IsVisible);
+            Assert.True(panel.activeSelf);
+            Assert.Equal("控制台", consoleButton.GetComponentInChildren<Text>().text);
+        }
+
+        [Fact]
         public void WarpSavesAndReloadsAtTheChosenBench()
         {
             Harness.Start();

@@ -1,6 +1,8 @@
 /*
  * An on-screen console that shows the plug-in's latest log lines over the game. Attach hooks the
- * log at start; Toggle shows or hides the overlay and returns the new state.
+ * log at start; Toggle shows or hides the overlay, tells the drawer so that it steps aside while
+ * the log is read, and returns the new state. The overlay's own close button calls the drawer's
+ * ToggleConsole, since the drawer's console button is hidden with its panel.
  */
 using System.Collections.Generic;
 using BepInEx.Logging;
@@ -43,6 +45,8 @@ namespace BenchScan.UI
                 _overlay = go.AddComponent<ConsoleOverlay>();
             }
             if (_overlay != null) _overlay.enabled = IsVisible;
+            var drawer = Object.FindObjectOfType<BenchListScreen>();
+            if (drawer != null) drawer.SetConsoleOpen(IsVisible);
             return IsVisible;
         }
 
@@ -56,6 +60,11 @@ namespace BenchScan.UI
                 GUI.color = BenchTheme.Current.ConsoleText;
                 GUI.Label(area, Text, GUI.skin.label);
                 GUI.color = Color.white;
+                if (GUI.Button(new Rect(area.xMax - 130f, area.y + 10f, 120f, 30f), L.ConsoleHide))
+                {
+                    var drawer = FindObjectOfType<BenchListScreen>();
+                    if (drawer != null) drawer.ToggleConsole();
+                }
             }
         }
     }

@@ -357,6 +357,12 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
+        /// <summary>True in the frame the left button goes down inside the rect; GUI y runs down from the top.</summary>
+        public static bool Button(Rect position, string text)
+        {
+            float x = Input.mousePosition.x, y = Screen.height - Input.mousePosition.y;
+            return Input.GetMouseButtonDown(0) && x >= position.xMin && x < position.xMax && y >= position.yMin && y < position.yMax;
+        }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
     }
 
