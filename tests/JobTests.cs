@@ -83,6 +83,17 @@ namespace BenchScan.Tests
             Assert.False(ConsoleWindow.IsVisible);
             Assert.True(panel.activeSelf);
             Assert.Equal("控制台", consoleButton.GetComponentInChildren<Text>().text);
+
+            // Unpausing closes the drawer under the console; closing the console then keeps the panel hidden.
+            consoleButton.GetComponent<Button>().onClick.Invoke();
+            UIManager.instance.TogglePauseGame();
+            Harness.Seconds(1f);
+            Input.SetMouseButton(0, true);
+            EngineLoop.Step();
+            Input.SetMouseButton(0, false);
+
+            Assert.False(ConsoleWindow.IsVisible);
+            Assert.False(panel.activeSelf);
         }
 
         [Fact]

@@ -310,7 +310,7 @@ namespace BenchScan.UI
 
         /// <summary>
         /// Hides the panel while the console is open and shows it again on close only if it was
-        /// active before. Repeated open calls keep the first remembered state, because
+        /// active before and the drawer is still open. Repeated open calls keep the first remembered state, because
         /// _panelBeforeConsole is written only on the transition into console mode.
         /// </summary>
         public void SetConsoleOpen(bool open)
@@ -338,7 +338,7 @@ namespace BenchScan.UI
             {
                 // A close call made outside console mode falls through and does nothing.
                 _consoleMode = false;
-                if (_panelBeforeConsole)
+                if (_panelBeforeConsole && _visible)
                 {
                     _panel.SetActive(true);
                 }
