@@ -18,9 +18,10 @@ namespace BenchScan.Tests
         public static void Start(string settingsJson = null)
         {
             EngineLoop.Reset();
-            // The ledger and the table are lazy singletons bound to the previous test's folders.
+            // The ledger, the table and the snapshot cache are bound to the previous test's folders.
             typeof(BenchIndex).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(FixedBenchTable).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            BenchScan.Placement.BenchSnapshot.ResetCache();
             BepInEx.Paths.SetPaths(Path.Combine(Path.GetTempPath(), "benchscan-tests", Guid.NewGuid().ToString("N")));
             if (settingsJson != null)
             {

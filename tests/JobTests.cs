@@ -118,9 +118,15 @@ namespace BenchScan.Tests
             Harness.Start();
             HeroController.instance.transform.position = new Vector3(2f, 4f, 0f);
             var manager = PlacedBenchManager.Instance;
+            // A bench twice its size, and so the clone: the snapshot keeps the bench's own size.
+            var bench = Harness.Find("Bench");
+            bench.transform.localScale = new Vector3(2f, 2f, 1f);
+            BenchSnapshot.TryCapture("Town", "RestBench", overwrite: true);
 
             Assert.True(manager.PlaceAtHero(out _));
             Assert.NotNull(Harness.Find("BenchScan_PlacedBench"));
+            var visual = Harness.Find("BenchScan Snapshot Visual").GetComponent<SpriteRenderer>();
+            Assert.Equal(bench.GetComponent<SpriteRenderer>().bounds.size.x * 1.08f, visual.bounds.size.x, 3);
             Assert.Contains(FixedBenchTable.Instance.BuildVisible(false, out _, out _), e => e.Marker == "BenchScan Placed Bench");
 
             Assert.True(manager.Recall());

@@ -368,7 +368,10 @@ namespace BenchScan.Placement
             // were.
             go.transform.localPosition = new Vector3(_meta.LocalCenterX, _meta.LocalCenterY, 0f);
             go.transform.localRotation = Quaternion.identity;
-            go.transform.localScale = Vector3.one;
+            // The picture was taken in world units and already holds the bench's scale, so the
+            // clone's own scale is undone here rather than applied a second time.
+            Vector3 cloneScale = clone.transform.lossyScale;
+            go.transform.localScale = new Vector3(1f / cloneScale.x, 1f / cloneScale.y, 1f);
 
             SpriteRenderer sr = go.AddComponent<SpriteRenderer>();
             sr.sprite = _sprite;
