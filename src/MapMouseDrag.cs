@@ -211,13 +211,15 @@ namespace BenchScan
 
         /// <summary>
         /// Ends any drag and forgets the pressed pin. Clearing _cursorInitialized makes the virtual
-        /// cursor snap to the hardware position the next time the map is active.
+        /// cursor snap to the hardware position the next time the map is active, and clearing
+        /// _wasMapActive makes Update treat a map still open on re-enable as a fresh open.
         /// </summary>
         private void OnDisable()
         {
             _dragging = false;
             _pressedPin = null;
             _cursorInitialized = false;
+            _wasMapActive = false;
             RestoreCursorState();
             IsMapOpen = false;
         }
