@@ -634,7 +634,11 @@ namespace BenchScan.Placement
                     !BenchSnapshot.Matches(Current.TemplateScene, Current.TemplateMarker))
                 {
                     yield return new WaitForSecondsRealtime(2f);
-                    LockCurrentBenchVisual(Current.TemplateScene, Current.TemplateMarker);
+                    // The bench may have been recalled during the wait.
+                    if (Current != null)
+                    {
+                        LockCurrentBenchVisual(Current.TemplateScene, Current.TemplateMarker);
+                    }
                 }
                 yield break;
             }
