@@ -312,7 +312,9 @@ public static class WarpService
         if (gm.playerData != null && gm.playerData.isInventoryOpen)
         {
             // Yielding an IEnumerator runs WaitForInventoryClosed nested in this coroutine. It
-            // only logs on timeout, so the flag is checked again right after.
+            // only logs on timeout, so the flag is checked again right after. The lock is renewed
+            // first so it outlasts the full ten-second wait.
+            LockWarp(12f);
             yield return WaitForInventoryClosed("before warp save", 10f);
             if (gm.playerData != null && gm.playerData.isInventoryOpen)
             {
@@ -530,8 +532,8 @@ public static class WarpService
 
     /// <summary>
     /// Moves the hero directly and finalizes at once, then releases the lock because no scene load
-    /// follows. When the hero is missing or the move throws, it unlocks and falls back to DoWarp,
-    /// which runs without the lock until its save succeeds.
+    /// follows. When the hero is missing or the move throws, it unlocks, records the placed-bench
+    /// arrival and falls back to DoWarp, which runs without the lock until its save succeeds.
     /// </summary>
     private static bool DoWarpInPlace(Vector3 position, BenchEntry entry, bool requestPreview)
     {
@@ -540,6 +542,7 @@ public static class WarpService
         {
             BenchScanPlugin.Log?.LogWarning("Forced warp failed: HeroController is not ready; using save + reload.");
             UnlockWarp();
+            RememberPlacedBenchArrival(entry);
             return DoWarp(entry, requestPreview);
         }
 
@@ -554,6 +557,7 @@ public static class WarpService
         {
             BenchScanPlugin.Log?.LogWarning($"Forced warp failed: {ex}; using save + reload.");
             UnlockWarp();
+            RememberPlacedBenchArrival(entry);
             return DoWarp(entry, requestPreview);
         }
 
