@@ -449,9 +449,12 @@ namespace BenchScan.UI
                         ", controls=" + controlsRect.rect.size + ".");
                 }
 
-                // The label follows the panel from here on; _installed is set last, so an
+                // The label follows the panel from here on, starting with its current state; a
+                // reinstall replaces the earlier subscription. _installed is set last, so an
                 // exception anywhere above leaves it false and Start's loop keeps polling.
+                _screen.VisibilityChanged -= OnVisibilityChanged;
                 _screen.VisibilityChanged += OnVisibilityChanged;
+                ApplyRowText();
                 _installed = true;
                 BenchScanPlugin.Log?.LogInfo("Pause menu row installed at the top of the pause menu.");
             }
