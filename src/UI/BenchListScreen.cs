@@ -1524,7 +1524,12 @@ namespace BenchScan.UI
             }
 
             UpdateThemeSwatch();
-            // Cached placeholders are dropped, so the next preview generates them again.
+            // Cached placeholders are destroyed and dropped, so the next preview generates them
+            // again.
+            foreach (var placeholder in _placeholderCache.Values)
+            {
+                Destroy(placeholder);
+            }
             _placeholderCache.Clear();
         }
 
@@ -2453,12 +2458,15 @@ namespace BenchScan.UI
                 return;
             }
 
-            // The drawer closes without restoring the cursor before the warp starts; a failed warp
-            // writes its message to the status line.
+            // Once the warp starts, the drawer closes without restoring the cursor; a failed warp
+            // leaves it open with its message on the status line.
             HidePreview();
             BenchScanPlugin.Log?.LogInfo($"Warping to placed bench {entry.Scene}/{entry.Marker}.");
-            CloseForGame();
-            if (!WarpService.WarpToPlacedBench(entry) && _statusText != null)
+            if (WarpService.WarpToPlacedBench(entry))
+            {
+                CloseForGame();
+            }
+            else if (_statusText != null)
             {
                 _statusText.text = L.WarpFailed;
             }
@@ -2967,13 +2975,16 @@ namespace BenchScan.UI
             colors.selectedColor = new Color(1f, 0.90f, 0.64f, 1f);
             colors.fadeDuration = 0.08f;
             button.colors = colors;
-            // A click hides the preview and closes the drawer without restoring the cursor before
-            // the warp; a failed warp writes its message to the status line.
+            // A click hides the preview and starts the warp, then closes the drawer without
+            // restoring the cursor; a failed warp leaves it open with its message on the status line.
             button.onClick.AddListener(() =>
             {
                 HidePreview();
-                CloseForGame();
-                if (!WarpService.Warp(entry) && _statusText != null)
+                if (WarpService.Warp(entry))
+                {
+                    CloseForGame();
+                }
+                else if (_statusText != null)
                 {
                     _statusText.text = L.WarpFailed;
                 }
@@ -3277,13 +3288,16 @@ namespace BenchScan.UI
             colors.selectedColor = new Color(1f, 0.90f, 0.64f, 1f);
             colors.fadeDuration = 0.08f;
             button.colors = colors;
-            // Same click handling as the other entry views: hide the preview, close for the game,
-            // then warp.
+            // Same click handling as the other entry views: hide the preview, warp, then close for
+            // the game.
             button.onClick.AddListener(() =>
             {
                 HidePreview();
-                CloseForGame();
-                if (!WarpService.Warp(entry) && _statusText != null)
+                if (WarpService.Warp(entry))
+                {
+                    CloseForGame();
+                }
+                else if (_statusText != null)
                 {
                     _statusText.text = L.WarpFailed;
                 }
@@ -3398,8 +3412,11 @@ namespace BenchScan.UI
             button.onClick.AddListener(() =>
             {
                 HidePreview();
-                CloseForGame();
-                if (!WarpService.Warp(entry) && _statusText != null)
+                if (WarpService.Warp(entry))
+                {
+                    CloseForGame();
+                }
+                else if (_statusText != null)
                 {
                     _statusText.text = L.WarpFailed;
                 }
