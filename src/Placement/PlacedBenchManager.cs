@@ -12,7 +12,6 @@ using System;
 using System.Collections;
 using System.IO;
 using BenchScan.Data;
-using BepInEx.Logging;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -186,13 +185,9 @@ namespace BenchScan.Placement
             if (_diagScene != scene.name)
             {
                 _diagScene = scene.name;
-                BepInEx.Logging.ManualLogSource diag = BenchScanPlugin.Log;
-                if (diag != null)
-                {
-                    diag.LogInfo("Placed bench self-heal active: scene=" + scene.name +
-                                 ", current=" + Current.Scene + "/" + Current.Marker +
-                                 ", spawned=" + (_spawned == null ? "null" : _spawned.name) + ".");
-                }
+                BenchScanPlugin.Log?.LogInfo("Placed bench self-heal active: scene=" + scene.name +
+                                             ", current=" + Current.Scene + "/" + Current.Marker +
+                                             ", spawned=" + (_spawned == null ? "null" : _spawned.name) + ".");
             }
             // Unscaled time keeps the retry running while timeScale is zero.
             if (Time.unscaledTime < _nextSpawnAttempt)
@@ -207,11 +202,7 @@ namespace BenchScan.Placement
 
         void OnDestroy()
         {
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("PlacedBenchManager destroyed.");
-            }
+            BenchScanPlugin.Log?.LogInfo("PlacedBenchManager destroyed.");
             // Unsubscribing stops a destroyed manager from receiving scene events.
             SceneManager.sceneLoaded -= OnSceneLoaded;
             // Cleared only when it still points here, so a newer instance keeps its registration.
@@ -228,13 +219,9 @@ namespace BenchScan.Placement
         /// </summary>
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("PlacedBenchManager sceneLoaded: " + scene.name +
-                            ", current=" + (Current == null ? "null" : Current.Scene + "/" + Current.Marker) +
-                            ", spawned=" + (_spawned == null ? "null" : _spawned.name) + ".");
-            }
+            BenchScanPlugin.Log?.LogInfo("PlacedBenchManager sceneLoaded: " + scene.name +
+                                         ", current=" + (Current == null ? "null" : Current.Scene + "/" + Current.Marker) +
+                                         ", spawned=" + (_spawned == null ? "null" : _spawned.name) + ".");
             // Cache BenchScan fixed-bench and placed-bench templates while each scene is loaded.
             if (_initialized)
             {
@@ -322,14 +309,10 @@ namespace BenchScan.Placement
             // already exists.
             if (!LockCurrentBenchVisual(Current.TemplateScene, Current.TemplateMarker))
             {
-                ManualLogSource fallback = BenchScanPlugin.Log;
-                if (fallback != null)
-                {
-                    fallback.LogWarning("Could not lock bench visual to " +
-                                        (Current.TemplateScene ?? "<null>") + "/" +
-                                        (Current.TemplateMarker ?? "<null>") +
-                                        "; keeping the previous snapshot.");
-                }
+                BenchScanPlugin.Log?.LogWarning("Could not lock bench visual to " +
+                                                (Current.TemplateScene ?? "<null>") + "/" +
+                                                (Current.TemplateMarker ?? "<null>") +
+                                                "; keeping the previous snapshot.");
             }
 
             // This must follow the assignment to Current, because the capture returns early when
@@ -344,11 +327,7 @@ namespace BenchScan.Placement
             bool saved = Save();
             message = saved ? L.Placed : L.PersistFailed;
 
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo(string.Format("Placed bench at {0}/{1} pos={2}.", sceneName, PlacedMarkerName, position));
-            }
+            BenchScanPlugin.Log?.LogInfo(string.Format("Placed bench at {0}/{1} pos={2}.", sceneName, PlacedMarkerName, position));
             return saved;
         }
 
@@ -382,11 +361,7 @@ namespace BenchScan.Placement
                 // The game save runs only when the player's respawn was actually changed.
                 SaveRespawnAfterPause();
             }
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo(string.Format("Placed bench recalled (config saved={0}, respawnSaved={1}).", saved, restoredRespawn));
-            }
+            BenchScanPlugin.Log?.LogInfo(string.Format("Placed bench recalled (config saved={0}, respawnSaved={1}).", saved, restoredRespawn));
             return saved;
         }
 
@@ -462,11 +437,7 @@ namespace BenchScan.Placement
             {
                 pd.mapZone = parsedZone;
             }
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo(string.Format("Restored respawn after recall: {0}/{1} type={2}, atBench=False.", pd.respawnScene, pd.respawnMarkerName, pd.respawnType));
-            }
+            BenchScanPlugin.Log?.LogInfo(string.Format("Restored respawn after recall: {0}/{1} type={2}, atBench=False.", pd.respawnScene, pd.respawnMarkerName, pd.respawnType));
             return true;
         }
 
@@ -523,21 +494,13 @@ namespace BenchScan.Placement
                 {
                     if (!worked)
                     {
-                        ManualLogSource log = BenchScanPlugin.Log;
-                        if (log != null)
-                        {
-                            log.LogWarning("Recall restored respawn in memory, but SaveGame failed.");
-                        }
+                        BenchScanPlugin.Log?.LogWarning("Recall restored respawn in memory, but SaveGame failed.");
                     }
                 });
             }
             catch (Exception e)
             {
-                ManualLogSource log = BenchScanPlugin.Log;
-                if (log != null)
-                {
-                    log.LogWarning("Recall could not save restored respawn: " + e.Message);
-                }
+                BenchScanPlugin.Log?.LogWarning("Recall could not save restored respawn: " + e.Message);
             }
         }
 
@@ -581,11 +544,7 @@ namespace BenchScan.Placement
                 {
                     BenchSnapshot.ApplyTo(_spawned);
                 }
-                ManualLogSource locked = BenchScanPlugin.Log;
-                if (locked != null)
-                {
-                    locked.LogInfo("Bench visual hard-locked to the shipped Belltown bed; runtime capture skipped.");
-                }
+                BenchScanPlugin.Log?.LogInfo("Bench visual hard-locked to the shipped Belltown bed; runtime capture skipped.");
                 return true;
             }
 
@@ -602,11 +561,7 @@ namespace BenchScan.Placement
             {
                 BenchSnapshot.ApplyTo(_spawned);
             }
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("Locked bench visual to " + sceneName + "/" + markerName + ".");
-            }
+            BenchScanPlugin.Log?.LogInfo("Locked bench visual to " + sceneName + "/" + markerName + ".");
             return true;
         }
 
@@ -659,12 +614,8 @@ namespace BenchScan.Placement
                 yield break;
             }
 
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("Bench snapshot not captured yet: target=" + (wantScene ?? "any") + "/" + wantMarker +
-                            ", active=" + SceneManager.GetActiveScene().name + ".");
-            }
+            BenchScanPlugin.Log?.LogInfo("Bench snapshot not captured yet: target=" + (wantScene ?? "any") + "/" + wantMarker +
+                                         ", active=" + SceneManager.GetActiveScene().name + ".");
         }
 
         // Picks up a visible bench from the loaded scene. As soon as it exists,
@@ -692,13 +643,9 @@ namespace BenchScan.Placement
                 best = FindExactTemplate(Current.TemplateScene, Current.TemplateMarker, out bestMarker);
                 if (best == null)
                 {
-                    ManualLogSource waiting = BenchScanPlugin.Log;
-                    if (waiting != null)
-                    {
-                        waiting.LogInfo("Saved bench template " + Current.TemplateScene + "/" +
-                                        Current.TemplateMarker + " is not loaded in " + active.name +
-                                        "; waiting for it instead of picking a different bench.");
-                    }
+                    BenchScanPlugin.Log?.LogInfo("Saved bench template " + Current.TemplateScene + "/" +
+                                                 Current.TemplateMarker + " is not loaded in " + active.name +
+                                                 "; waiting for it instead of picking a different bench.");
                     return;
                 }
                 // The component count of the chosen bench is kept only for the log line.
@@ -793,12 +740,8 @@ namespace BenchScan.Placement
             _visibleTemplateScene = _cachedTemplateScene;
             _visibleTemplateMarker = _cachedTemplateMarker;
 
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("Bench template fixed to " + _cachedTemplateScene + "/" + template.name + " " +
-                            string.Format("marker={0}, components={1}.", bestMarker, bestScore));
-            }
+            BenchScanPlugin.Log?.LogInfo("Bench template fixed to " + _cachedTemplateScene + "/" + template.name + " " +
+                                         string.Format("marker={0}, components={1}.", bestMarker, bestScore));
         }
 
         /// <summary>
@@ -886,12 +829,8 @@ namespace BenchScan.Placement
                 pd.mapZone = parsedZone;
             }
 
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogWarning("Placed bench cannot spawn in " + Current.Scene + " (no template); " +
-                                string.Format("restored respawn to {0}/{1} type={2}, atBench=False, reloading.", targetScene, targetMarker, targetType));
-            }
+            BenchScanPlugin.Log?.LogWarning("Placed bench cannot spawn in " + Current.Scene + " (no template); " +
+                                             string.Format("restored respawn to {0}/{1} type={2}, atBench=False, reloading.", targetScene, targetMarker, targetType));
 
             // Persist and reload so the vanilla respawn path lands on the anchor,
             // rather than mutating state mid-scene-boundary.
@@ -899,11 +838,7 @@ namespace BenchScan.Placement
             {
                 gm.SaveGame(delegate(bool worked)
                 {
-                    ManualLogSource logSg = BenchScanPlugin.Log;
-                    if (logSg != null)
-                    {
-                        logSg.LogInfo(string.Format("Recovery save result: {0}.", worked));
-                    }
+                    BenchScanPlugin.Log?.LogInfo(string.Format("Recovery save result: {0}.", worked));
                     // The reload happens only after a successful save, so the reload reads the
                     // corrected anchor.
                     if (!worked)
@@ -914,23 +849,15 @@ namespace BenchScan.Placement
                     {
                         gm.LoadGameFromUI(gm.profileID);
                     }
-                    catch (Exception e2)
+                    catch (Exception e)
                     {
-                        ManualLogSource logR = BenchScanPlugin.Log;
-                        if (logR != null)
-                        {
-                            logR.LogWarning("Recovery reload failed: " + e2.Message);
-                        }
+                        BenchScanPlugin.Log?.LogWarning("Recovery reload failed: " + e.Message);
                     }
                 });
             }
             catch (Exception e)
             {
-                ManualLogSource log2 = BenchScanPlugin.Log;
-                if (log2 != null)
-                {
-                    log2.LogWarning("Recovery could not save: " + e.Message);
-                }
+                BenchScanPlugin.Log?.LogWarning("Recovery could not save: " + e.Message);
             }
         }
 
@@ -945,13 +872,9 @@ namespace BenchScan.Placement
         /// </summary>
         private void SpawnCurrent(Scene targetScene)
         {
-            ManualLogSource enter = BenchScanPlugin.Log;
-            if (enter != null)
-            {
-                enter.LogInfo("PlacedBenchManager SpawnCurrent enter: current=" +
-                              (Current == null ? "null" : Current.Scene + "/" + Current.Marker) +
-                              ", spawned=" + (_spawned == null ? "null" : _spawned.name) + ".");
-            }
+            BenchScanPlugin.Log?.LogInfo("PlacedBenchManager SpawnCurrent enter: current=" +
+                                         (Current == null ? "null" : Current.Scene + "/" + Current.Marker) +
+                                         ", spawned=" + (_spawned == null ? "null" : _spawned.name) + ".");
             if (Current == null || _spawned != null)
             {
                 return;
@@ -960,11 +883,7 @@ namespace BenchScan.Placement
             GameObject template = FindTemplate(false);
             if (template == null)
             {
-                ManualLogSource missing = BenchScanPlugin.Log;
-                if (missing != null)
-                {
-                    missing.LogWarning("Placed bench exists but no template is loaded in this scene.");
-                }
+                BenchScanPlugin.Log?.LogWarning("Placed bench exists but no template is loaded in this scene.");
                 // Every call that finds no template counts, including the one made from
                 // OnSceneLoaded; the fourth starts recovery.
                 _spawnFailures++;
@@ -985,11 +904,7 @@ namespace BenchScan.Placement
                 marker.gameObject.name = Current.Marker;
             }
             AttachRespawnBinder();
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("Rebuilt placed bench at " + Current.Scene + "/" + Current.Marker + ".");
-            }
+            BenchScanPlugin.Log?.LogInfo("Rebuilt placed bench at " + Current.Scene + "/" + Current.Marker + ".");
         }
 
         /// <summary>
@@ -1011,11 +926,7 @@ namespace BenchScan.Placement
             int removedTweens = RemoveTweens(clone);
             if (removedTweens > 0)
             {
-                ManualLogSource tweenLog = BenchScanPlugin.Log;
-                if (tweenLog != null)
-                {
-                    tweenLog.LogInfo(string.Format("Removed {0} tween component(s) from placed bench clone.", removedTweens));
-                }
+                BenchScanPlugin.Log?.LogInfo(string.Format("Removed {0} tween component(s) from placed bench clone.", removedTweens));
             }
 
             clone.SetActive(true);
@@ -1024,20 +935,12 @@ namespace BenchScan.Placement
             if (!HasEnabledRenderer(clone))
             {
                 int enabled = ForceVisible(clone);
-                ManualLogSource log = BenchScanPlugin.Log;
-                if (log != null)
-                {
-                    log.LogInfo(string.Format("Placed bench clone had no visible renderer; force-enabled {0} renderer(s).", enabled));
-                }
+                BenchScanPlugin.Log?.LogInfo(string.Format("Placed bench clone had no visible renderer; force-enabled {0} renderer(s).", enabled));
             }
 
             if (BenchSnapshot.ApplyTo(clone))
             {
-                ManualLogSource snapLog = BenchScanPlugin.Log;
-                if (snapLog != null)
-                {
-                    snapLog.LogInfo("Applied fixed bench snapshot to placed bench clone.");
-                }
+                BenchScanPlugin.Log?.LogInfo("Applied fixed bench snapshot to placed bench clone.");
             }
 
             EnsureSafeStandPlatform(clone);
@@ -1097,11 +1000,7 @@ namespace BenchScan.Placement
             stand.transform.localPosition = new Vector3(0f, -1f, 0f);
             BoxCollider2D collider = stand.AddComponent<BoxCollider2D>();
             collider.size = new Vector2(2.4f, 0.4f);
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("Placed bench has no ground below; added an invisible stand platform.");
-            }
+            BenchScanPlugin.Log?.LogInfo("Placed bench has no ground below; added an invisible stand platform.");
         }
 
         /// <summary>
@@ -1171,12 +1070,8 @@ namespace BenchScan.Placement
                     _cachedTemplateMarker = _visibleTemplateMarker;
                     return _visibleTemplate;
                 }
-                ManualLogSource switchLog = BenchScanPlugin.Log;
-                if (switchLog != null)
-                {
-                    switchLog.LogInfo("Visible template " + _visibleTemplateScene + "/" + _visibleTemplateMarker +
-                                      " is from another room; placing in " + activeScene + " will use a local bench instead.");
-                }
+                BenchScanPlugin.Log?.LogInfo("Visible template " + _visibleTemplateScene + "/" + _visibleTemplateMarker +
+                                             " is from another room; placing in " + activeScene + " will use a local bench instead.");
             }
 
             if (_cachedTemplate != null)
@@ -1237,15 +1132,15 @@ namespace BenchScan.Placement
                 bool sceneMatches = string.Equals(sceneOfObject.name, preferScene, StringComparison.Ordinal);
                 bool markerMatches = string.Equals(markerName, preferMarker, StringComparison.Ordinal) ||
                                      string.Equals(go.name, preferMarker, StringComparison.Ordinal);
-                bool active2 = go.activeInHierarchy;
-                bool visible2 = HasEnabledRenderer(go);
+                bool isActive = go.activeInHierarchy;
+                bool isVisible = HasEnabledRenderer(go);
                 bool inActiveScene = sceneOfObject.name == activeScene;
                 int components = go.GetComponentsInChildren<Component>(true).Length;
                 int score = 0;
                 if (sceneMatches) score += 100;
                 if (markerMatches) score += 40;
-                if (active2) score += 20;
-                if (visible2) score += 20;
+                if (isActive) score += 20;
+                if (isVisible) score += 20;
                 if (inActiveScene) score += 10;
                 if (inActiveScene && hero != null)
                 {
@@ -1270,7 +1165,7 @@ namespace BenchScan.Placement
                     bestAnyScore = score;
                     bestAnyComponents = components;
                 }
-                if (visible2)
+                if (isVisible)
                 {
                     if (score > bestVisibleScore || (score == bestVisibleScore && components < bestVisibleAnyComponents))
                     {
@@ -1299,12 +1194,8 @@ namespace BenchScan.Placement
                     _cachedTemplate = _visibleTemplate;
                     _cachedTemplateScene = _visibleTemplateScene;
                     _cachedTemplateMarker = _visibleTemplateMarker;
-                    ManualLogSource keep = BenchScanPlugin.Log;
-                    if (keep != null)
-                    {
-                        keep.LogInfo("No visible RestBench in " + preferScene + "; reusing last visible template " +
-                                      _visibleTemplateScene + "/" + _visibleTemplateMarker + ".");
-                    }
+                    BenchScanPlugin.Log?.LogInfo("No visible RestBench in " + preferScene + "; reusing last visible template " +
+                                                  _visibleTemplateScene + "/" + _visibleTemplateMarker + ".");
                     return _visibleTemplate;
                 }
                 best = bestAnyInPreferScene;
@@ -1357,12 +1248,8 @@ namespace BenchScan.Placement
             int forcedEnabled = wasVisibleBefore ? 0 : ForceVisible(clone);
             if (!wasVisibleBefore && forcedEnabled == 0)
             {
-                ManualLogSource rejectLog = BenchScanPlugin.Log;
-                if (rejectLog != null)
-                {
-                    rejectLog.LogWarning("Template from " + refSceneName + "/" + template.name +
-                                          " has no renderer; refusing invisible placed bench.");
-                }
+                BenchScanPlugin.Log?.LogWarning("Template from " + refSceneName + "/" + template.name +
+                                                 " has no renderer; refusing invisible placed bench.");
                 Destroy(clone);
                 return null;
             }
@@ -1382,14 +1269,10 @@ namespace BenchScan.Placement
                 _visibleTemplateScene = refSceneName;
                 _visibleTemplateMarker = refMarker;
             }
-            ManualLogSource log = BenchScanPlugin.Log;
-            if (log != null)
-            {
-                log.LogInfo("Cached bench template from " + refSceneName + "/" + template.name +
-                            " marker=" + refMarker + ", " +
-                            string.Format("visible={0}, forced={1}, ", wasVisibleBefore, usedVanillaFallback || forcedEnabled > 0) +
-                            string.Format("enabledRenderers={0}, removed tweens={1}, score={2}.", forcedEnabled, removedTweens, bestScore));
-            }
+            BenchScanPlugin.Log?.LogInfo("Cached bench template from " + refSceneName + "/" + template.name +
+                                         " marker=" + refMarker + ", " +
+                                         string.Format("visible={0}, forced={1}, ", wasVisibleBefore, usedVanillaFallback || forcedEnabled > 0) +
+                                         string.Format("enabledRenderers={0}, removed tweens={1}, score={2}.", forcedEnabled, removedTweens, bestScore));
             return _cachedTemplate;
         }
 
@@ -1566,19 +1449,11 @@ namespace BenchScan.Placement
                 BenchIndex.Instance.Remove(entry.Key);
                 BenchIndex.Instance.Add(entry);
                 BenchIndex.Instance.Save();
-                ManualLogSource log = BenchScanPlugin.Log;
-                if (log != null)
-                {
-                    log.LogInfo("Loaded placed bench: " + Current.Scene + "/" + Current.Marker + ".");
-                }
+                BenchScanPlugin.Log?.LogInfo("Loaded placed bench: " + Current.Scene + "/" + Current.Marker + ".");
             }
             catch (Exception e)
             {
-                ManualLogSource log = BenchScanPlugin.Log;
-                if (log != null)
-                {
-                    log.LogWarning("Failed to load placed bench: " + e.Message);
-                }
+                BenchScanPlugin.Log?.LogWarning("Failed to load placed bench: " + e.Message);
             }
         }
 
@@ -1620,11 +1495,7 @@ namespace BenchScan.Placement
             }
             catch (Exception e)
             {
-                ManualLogSource log = BenchScanPlugin.Log;
-                if (log != null)
-                {
-                    log.LogWarning("Failed to save placed bench: " + e.Message);
-                }
+                BenchScanPlugin.Log?.LogWarning("Failed to save placed bench: " + e.Message);
                 return false;
             }
         }
