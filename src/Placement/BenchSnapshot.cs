@@ -20,8 +20,8 @@ namespace BenchScan.Placement
     public static class BenchSnapshot
     {
         /// <summary>
-        /// Must agree with the camera's culling mask in Capture, which enables only bit 31;
-        /// changing one without the other renders an empty picture.
+        /// The only layer the camera's culling mask in Capture enables; the bench's renderers are
+        /// moved to it for the shot.
         /// </summary>
         private const int SnapshotLayer = 31;
         /// <summary>
@@ -259,7 +259,7 @@ namespace BenchScan.Placement
                 camera.clearFlags = CameraClearFlags.SolidColor;
                 // Transparent clear color, so only the bench's pixels are opaque in the PNG.
                 camera.backgroundColor = new Color(0f, 0f, 0f, 0f);
-                camera.cullingMask = unchecked((int)0x80000000); // isolate BenchScan layer 31
+                camera.cullingMask = 1 << SnapshotLayer; // isolate the snapshot layer
                 camera.nearClipPlane = 0.01f;
                 camera.farClipPlane = 100f;
                 camera.allowHDR = false;
