@@ -115,8 +115,7 @@ namespace BenchScan.Data
         /// </summary>
         public BenchEntry Copy()
         {
-            var copy = (BenchEntry)MemberwiseClone();
-            return copy;
+            return (BenchEntry)MemberwiseClone();
         }
 
         public override string ToString()

@@ -261,8 +261,7 @@ namespace BenchScan.Placement
                 return false;
             }
 
-            Scene scene = SceneManager.GetActiveScene();
-            string sceneName = scene.name;
+            string sceneName = SceneManager.GetActiveScene().name;
             if (string.IsNullOrEmpty(sceneName))
             {
                 message = L.UnknownScene;
@@ -1032,8 +1031,7 @@ namespace BenchScan.Placement
         private GameObject FindTemplate(bool preferCurrentRespawn)
         {
             PlayerData pd = GameManager.instance == null ? null : GameManager.instance.playerData;
-            Scene active = SceneManager.GetActiveScene();
-            string activeScene = active.name;
+            string activeScene = SceneManager.GetActiveScene().name;
             string preferScene = preferCurrentRespawn && pd != null ?
                 activeScene :
                 (Current == null ? null : Current.TemplateScene);
@@ -1213,8 +1211,7 @@ namespace BenchScan.Placement
             }
 
             GameObject template = best.gameObject;
-            Scene refScene = template.scene;
-            string refSceneName = refScene.name;
+            string refSceneName = template.scene.name;
             // The loop kept only benches with a RespawnMarker, so this lookup finds one.
             string refMarker = template.GetComponentInChildren<RespawnMarker>(true).gameObject.name;
             bool wasVisibleBefore = HasEnabledRenderer(template);
