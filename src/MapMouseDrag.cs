@@ -34,7 +34,7 @@ namespace BenchScan
         private const float ClickThresholdPixels = 6f;
         /// <summary>
         /// Multiplies the raw Mouse X/Y axis values when the reported mouse position has not
-        /// changed. ScreenToMapLocal also passes this value as the depth for ScreenToWorldPoint.
+        /// changed.
         /// </summary>
         private const float CursorAxisSensitivity = 10f;
 
@@ -1415,13 +1415,13 @@ namespace BenchScan
                 int renderHeight = _targetCamera.targetTexture != null ? _targetCamera.targetTexture.height : _targetCamera.pixelHeight;
                 float renderX = mapRect.width > 0f ? (screen.x - mapRect.x) / mapRect.width * renderWidth : screen.x;
                 float renderY = mapRect.height > 0f ? (screen.y - mapRect.y) / mapRect.height * renderHeight : screen.y;
-                Vector3 world = _targetCamera.ScreenToWorldPoint(new Vector3(renderX, renderY, CursorAxisSensitivity));
+                Vector3 world = _targetCamera.ScreenToWorldPoint(new Vector3(renderX, renderY, 10f));
                 Transform parent = _map.transform.parent;
                 return parent != null ? parent.InverseTransformPoint(world) : _map.transform.InverseTransformPoint(world);
             }
             // Without the render bridge, the screen point is unprojected directly through
             // ProjectionCamera at the same depth.
-            Vector3 worldLegacy = ProjectionCamera.ScreenToWorldPoint(new Vector3(screen.x, screen.y, CursorAxisSensitivity));
+            Vector3 worldLegacy = ProjectionCamera.ScreenToWorldPoint(new Vector3(screen.x, screen.y, 10f));
             Transform parentLegacy = _map.transform.parent;
             return parentLegacy != null ? parentLegacy.InverseTransformPoint(worldLegacy) : _map.transform.InverseTransformPoint(worldLegacy);
         }
