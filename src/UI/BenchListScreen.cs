@@ -250,13 +250,11 @@ namespace BenchScan.UI
         private const float ColumnsPanelWidth = 1500f;
         private const float MinimalPanelWidth = 440f;
         /// <summary>
-        /// Lerp weight ReadableTextColor uses on dark themes. The same value is reused as the alpha
-        /// of faint markers for undiscovered benches and of the preview's rules.
+        /// Lerp weight ReadableTextColor uses on dark themes.
         /// </summary>
         private const float TextReadabilityLift = 0.22f;
         /// <summary>
-        /// Columns shown per page in the columns layout. The constant is also passed as font size
-        /// 10 to many labels, so changing it changes those sizes too.
+        /// Columns shown per page in the columns layout.
         /// </summary>
         private const int ColumnsPerPage = 10;
         /// <summary>
@@ -738,12 +736,11 @@ namespace BenchScan.UI
             _titleText.resizeTextForBestFit = true;
             _titleText.resizeTextMinSize = 15;
             _titleText.resizeTextMaxSize = 27;
-            // ColumnsPerPage supplies font size 10 to this label and to several below.
-            _subtitleText = CreateText(_panel.transform, "Subtitle", L.Subtitle, ColumnsPerPage, new Color(0.72f, 0.65f, 0.51f), TextAnchor.MiddleLeft, new Vector2(0, 1), new Vector2(1, 1), new Vector2(26, -124), new Vector2(-290, -104));
+            _subtitleText = CreateText(_panel.transform, "Subtitle", L.Subtitle, 10, new Color(0.72f, 0.65f, 0.51f), TextAnchor.MiddleLeft, new Vector2(0, 1), new Vector2(1, 1), new Vector2(26, -124), new Vector2(-290, -104));
             // The count line ends 230 short of the right edge, and the hint is right-aligned from
             // x 210, so the two share a row at −144…−126.
             _countText = CreateText(_panel.transform, "Count", string.Empty, 11, new Color(0.82f, 0.77f, 0.64f), TextAnchor.MiddleLeft, new Vector2(0, 1), new Vector2(1, 1), new Vector2(26, -144), new Vector2(-230, -126));
-            _hintText = CreateText(_panel.transform, "Hint", L.Hint, ColumnsPerPage, new Color(0.69f, 0.63f, 0.52f), TextAnchor.MiddleRight, new Vector2(0, 1), new Vector2(1, 1), new Vector2(210, -144), new Vector2(-26, -126));
+            _hintText = CreateText(_panel.transform, "Hint", L.Hint, 10, new Color(0.69f, 0.63f, 0.52f), TextAnchor.MiddleRight, new Vector2(0, 1), new Vector2(1, 1), new Vector2(210, -144), new Vector2(-26, -126));
 
             // Two-unit rule under the header, just above the viewport's top inset of 154.
             var header = NewRect("HeaderLine", _panel.transform);
@@ -924,7 +921,7 @@ namespace BenchScan.UI
             // Page controls for the columns layout, placed left of the layout selector in the
             // header row; ApplyMinimalMode and the flat footer move them for other modes.
             _pagePrevLabel = CreateButton(_panel.transform, "上页", new Vector2(1, 1), new Vector2(1, 1), new Vector2(-400, -104), new Vector2(-360, -72), () => ColumnsPagePrevious(), false);
-            _pageText = CreateText(_panel.transform, "Page", "1 / 1", ColumnsPerPage, new Color(0.72f, 0.66f, 0.54f), TextAnchor.MiddleCenter, new Vector2(1, 1), new Vector2(1, 1), new Vector2(-354, -104), new Vector2(-312, -72));
+            _pageText = CreateText(_panel.transform, "Page", "1 / 1", 10, new Color(0.72f, 0.66f, 0.54f), TextAnchor.MiddleCenter, new Vector2(1, 1), new Vector2(1, 1), new Vector2(-354, -104), new Vector2(-312, -72));
             _pageNextLabel = CreateButton(_panel.transform, "下页", new Vector2(1, 1), new Vector2(1, 1), new Vector2(-306, -104), new Vector2(-266, -72), () => ColumnsPageNext(), false);
 
             // The swatches are built before the footer registration and before ApplyTheme, which
@@ -942,7 +939,7 @@ namespace BenchScan.UI
 
             // Status strip between the footer buttons and the footer rule. It wraps, so long
             // messages take more than one line inside its 13-unit height.
-            _statusText = CreateText(_panel.transform, "Status", string.Empty, ColumnsPerPage, new Color(0.69f, 0.63f, 0.53f), TextAnchor.MiddleCenter, new Vector2(0, 0), new Vector2(1, 0), new Vector2(26, 58), new Vector2(-26, 71));
+            _statusText = CreateText(_panel.transform, "Status", string.Empty, 10, new Color(0.69f, 0.63f, 0.53f), TextAnchor.MiddleCenter, new Vector2(0, 0), new Vector2(1, 0), new Vector2(26, 58), new Vector2(-26, 71));
             _statusText.horizontalOverflow = HorizontalWrapMode.Wrap;
 
             // Order matters: texts first, so labels carry their final strings and sizes; then the
@@ -1206,7 +1203,7 @@ namespace BenchScan.UI
                 var rect = _countText.GetComponent<RectTransform>();
                 rect.offsetMin = new Vector2(22, -68);
                 rect.offsetMax = new Vector2(-90, -50);
-                _countText.fontSize = ColumnsPerPage;
+                _countText.fontSize = 10;
             }
             else if (_countText != null)
             {
@@ -2260,7 +2257,7 @@ namespace BenchScan.UI
             var action = BenchScanSettings.LightsOn ? L.Gather : L.Bind;
             _lightsLabel.text = _minimalMode || !L.Zh ? action : action + "·" + L.ThemeName(BenchScanSettings.ColorTheme, BenchScanSettings.LightsOn);
             // Size 14 in flat, 10 in the sidebar and 13 in the full drawer; it is always bold.
-            _lightsLabel.fontSize = MinimalFlat ? 14 : (_minimalMode ? ColumnsPerPage : 13);
+            _lightsLabel.fontSize = MinimalFlat ? 14 : (_minimalMode ? 10 : 13);
             _lightsLabel.fontStyle = FontStyle.Bold;
         }
 
@@ -2287,13 +2284,13 @@ namespace BenchScan.UI
             if (_subtitleText != null)
             {
                 _subtitleText.text = L.Subtitle;
-                _subtitleText.fontSize = ColumnsPerPage;
+                _subtitleText.fontSize = 10;
             }
 
             if (_hintText != null)
             {
                 _hintText.text = L.Hint;
-                _hintText.fontSize = ColumnsPerPage;
+                _hintText.fontSize = 10;
             }
 
             if (_closeLabel != null)
@@ -2310,14 +2307,14 @@ namespace BenchScan.UI
             {
                 // This button names the mode it switches to.
                 _minimalLabel.text = _minimalMode ? L.FullButton : L.MinimalButton;
-                _minimalLabel.fontSize = MinimalFlat ? 14 : (_minimalMode ? ColumnsPerPage : 11);
+                _minimalLabel.fontSize = MinimalFlat ? 14 : (_minimalMode ? 10 : 11);
             }
 
             if (_minimalStyleLabel != null)
             {
                 // Likewise, the style button names the other minimal style.
                 _minimalStyleLabel.text = MinimalFlat ? L.SidebarStyle : L.FlatStyle;
-                _minimalStyleLabel.fontSize = MinimalFlat ? 14 : ColumnsPerPage;
+                _minimalStyleLabel.fontSize = MinimalFlat ? 14 : 10;
             }
 
             UpdateLightsLabel();
@@ -2343,7 +2340,7 @@ namespace BenchScan.UI
 
             if (_languageLabel != null)
             {
-                _languageLabel.fontSize = ColumnsPerPage;
+                _languageLabel.fontSize = 10;
             }
 
             if (_pagePrevLabel != null)
@@ -2351,14 +2348,14 @@ namespace BenchScan.UI
                 // In flat the page buttons get arrow glyphs and a larger bold size to suit the
                 // bottom-centred pager.
                 _pagePrevLabel.text = MinimalFlat ? "‹ " + L.PrevPage : L.PrevPage;
-                _pagePrevLabel.fontSize = MinimalFlat ? 17 : ColumnsPerPage;
+                _pagePrevLabel.fontSize = MinimalFlat ? 17 : 10;
                 _pagePrevLabel.fontStyle = MinimalFlat ? FontStyle.Bold : FontStyle.Normal;
             }
 
             if (_pageNextLabel != null)
             {
                 _pageNextLabel.text = MinimalFlat ? L.NextPage + " ›" : L.NextPage;
-                _pageNextLabel.fontSize = MinimalFlat ? 17 : ColumnsPerPage;
+                _pageNextLabel.fontSize = MinimalFlat ? 17 : 10;
                 _pageNextLabel.fontStyle = MinimalFlat ? FontStyle.Bold : FontStyle.Normal;
             }
 
@@ -3018,7 +3015,7 @@ namespace BenchScan.UI
             accent.color = current
                 ? BenchTheme.Current.ButtonSelected
                 : entry.Fixed && !entry.Discovered
-                ? new Color(0.52f, 0.50f, 0.44f, TextReadabilityLift)
+                ? new Color(0.52f, 0.50f, 0.44f, 0.22f)
                 : new Color(0.78f, 0.64f, 0.39f, 0.52f);
             accent.raycastTarget = false;
             // In flat, only the current bench shows its marker.
@@ -3357,15 +3354,15 @@ namespace BenchScan.UI
             // The subtitle and warp label exist only in the full drawer.
             if (!_minimalMode)
             {
-                var sub = CreateText(row.transform, "Sub", current ? L.CurrentBench : BenchSubtitle(entry, false), ColumnsPerPage, current ? BenchTheme.Current.ButtonSelected : (entry.Fixed && !entry.Discovered ? new Color(0.60f, 0.56f, 0.48f) : new Color(0.72f, 0.66f, 0.54f)), TextAnchor.MiddleLeft, new Vector2(0, 0f), new Vector2(1, 0.46f), new Vector2(26, 5), new Vector2(-78, 0));
+                var sub = CreateText(row.transform, "Sub", current ? L.CurrentBench : BenchSubtitle(entry, false), 10, current ? BenchTheme.Current.ButtonSelected : (entry.Fixed && !entry.Discovered ? new Color(0.60f, 0.56f, 0.48f) : new Color(0.72f, 0.66f, 0.54f)), TextAnchor.MiddleLeft, new Vector2(0, 0f), new Vector2(1, 0.46f), new Vector2(26, 5), new Vector2(-78, 0));
                 sub.horizontalOverflow = HorizontalWrapMode.Wrap;
                 sub.resizeTextForBestFit = true;
                 sub.resizeTextMinSize = 9;
-                sub.resizeTextMaxSize = ColumnsPerPage;
+                sub.resizeTextMaxSize = 10;
                 hover.SubLabel = sub;
                 // The warp label lives in the row's last 64 units and lets its text overflow
                 // horizontally rather than wrap.
-                var action = CreateText(row.transform, "Action", L.Warp, ColumnsPerPage, new Color(0.80f, 0.69f, 0.50f), TextAnchor.MiddleRight, new Vector2(1, 0), new Vector2(1, 1), new Vector2(-76, 0), new Vector2(-12, 0));
+                var action = CreateText(row.transform, "Action", L.Warp, 10, new Color(0.80f, 0.69f, 0.50f), TextAnchor.MiddleRight, new Vector2(1, 0), new Vector2(1, 1), new Vector2(-76, 0), new Vector2(-12, 0));
                 action.raycastTarget = false;
                 action.horizontalOverflow = HorizontalWrapMode.Overflow;
                 action.resizeTextForBestFit = true;
@@ -3603,7 +3600,7 @@ namespace BenchScan.UI
                 ruleRect.offsetMax = new Vector2(-8, side == "Top" ? 0 : 1);
                 var ruleImage = rule.AddComponent<Image>();
                 ruleImage.sprite = _whiteSprite;
-                ruleImage.color = new Color(0.72f, 0.62f, 0.45f, TextReadabilityLift);
+                ruleImage.color = new Color(0.72f, 0.62f, 0.45f, 0.22f);
                 ruleImage.raycastTarget = false;
             }
 
